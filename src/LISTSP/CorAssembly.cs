@@ -76,9 +76,9 @@ namespace LISTSP
 				importIntf.GetUserString(rgValues[0], stringBuffer, 1024, out chars);
 				if (chars > 0)
 				{
-					// The reported length counts the terminating null, so one character is
-					// dropped. For example, "abc" reports 4.
-					mStrings.Add(new string(stringBuffer, 0, Math.Min((int)(chars - 1), 1024)));
+					// The reported length has no terminating null to drop. For example, "abc"
+					// reports 3.
+					mStrings.Add(new string(stringBuffer, 0, Math.Min((int)chars, 1024)));
 				}
 				importIntf.EnumUserStrings(ref hString, rgValues, 1, out cValues);
 			}
@@ -103,7 +103,7 @@ namespace LISTSP
 				uint reserved = 0;
 				ASSEMBLYMETADATA metaData = new ASSEMBLYMETADATA();
 				asmImportIntf.GetAssemblyRefProps(rAssemblyRefs[0], ref buf1, out hash, typeNamestring, 1024, out copiedChars, ref metaData, ref buf2, out flags, out reserved);
-				mAssemblyRefs.Add(new string(typeNamestring, 0, (int)copiedChars));
+				mAssemblyRefs.Add(new string(typeNamestring, 0, (int)(copiedChars - 1)));
 				asmImportIntf.EnumAssemblyRefs(ref hEnum, rAssemblyRefs, 1, out cReferences);
 			}
 			asmImportIntf.CloseEnum(hEnum);
@@ -147,8 +147,8 @@ namespace LISTSP
 							copiedName == 0 ? "" : new string(assemblyNameString, 0, (int)(copiedName - 1)) + ", ",
 							metaData.usMajorVersion,
 							metaData.usMinorVersion,
-							metaData.usRevisionNumber,
-							metaData.usBuildNumber)));
+							metaData.usBuildNumber,
+							metaData.usRevisionNumber)));
 				importIntf.EnumTypeRefs(ref hEnum, rTypeRefs, 1, out cTkTypeRef);
 			}
 			importIntf.CloseEnum(hEnum);
@@ -158,7 +158,7 @@ namespace LISTSP
 		{
 			public string TypeName;
 			public string AssemblyName;
-			public TypeImport(string assemblyName, string typeName)
+			public TypeImport(string typeName, string assemblyName)
 			{
 				AssemblyName = assemblyName;
 				TypeName = typeName;
@@ -283,8 +283,8 @@ namespace LISTSP
 						// Each name length includes its null terminator, so every string is cut
 						// one character short of the reported length.
 						mPInvokes.Add(new PInvokeDescriptor(
-							new string(importDLLName, 0, (int)(importDLLNameLen - 1)),
 							new string(dllNamestring, 0, (int)(dllChars - 1)),
+							new string(importDLLName, 0, (int)(importDLLNameLen - 1)),
 							new string(classNamestring, 0, (int)(chars - 1)),
 							new string(methodNamestring, 0, (int)(methodChars - 1)),
 							pinvokemaps));
