@@ -136,7 +136,8 @@ namespace LISTSP
 
 		private string FullName(StringHandle nameSpace, StringHandle name)
 		{
-			return (nameSpace.IsNil || reader.GetString(nameSpace) == "" ? "" : reader.GetString(nameSpace) + ".") + reader.GetString(name);
+			string prefix = reader.GetString(nameSpace);
+			return (prefix == "" ? "" : prefix + ".") + reader.GetString(name);
 		}
 
 		private unsafe IntPtr Blob(BlobHandle blob, out uint length)
