@@ -196,7 +196,7 @@ namespace LISTSP
 				IntPtr outHashData;
 				asmImportIntf.GetFileProps(rTokenFiles[0], typeNamestring, 1024, out copiedChars, out outHashData, out outHashLen, out outFlags);
 				mFiles.Add(new string(typeNamestring, 0, (int)(copiedChars - 1)));
-				asmImportIntf.EnumExportedTypes(ref hEnum, rTokenFiles, 1, out cTokenFiles);
+				asmImportIntf.EnumFiles(ref hEnum, rTokenFiles, 1, out cTokenFiles);
 			}
 			asmImportIntf.CloseEnum(hEnum);
 		}
