@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 
 namespace LISTSP 
 {
@@ -42,16 +43,29 @@ namespace LISTSP
 			dispenser.OpenScope(assemblyPath, 0, ref IID_IMetaDataAssemblyImport, out unkMetaDataAssemblyImport);
 			IMetaDataImport importIntf = (IMetaDataImport)unkMetaDataImport;
 			IMetaDataAssemblyImport asmImportIntf = (IMetaDataAssemblyImport)unkMetaDataAssemblyImport;
-			// Each Fill method runs its own enumeration and closes it, so they do not depend on
-			// one another and can run in any order.
-			FillExportedTypes(asmImportIntf);
-			FillFiles(asmImportIntf);
-			FillImportedTypes(importIntf, asmImportIntf);
-			FillModules(importIntf);
-			FillResources(asmImportIntf);
-			FillUserString(importIntf);
-			FillPInvokes(importIntf);
-			FillReferences(asmImportIntf);
+			try
+			{
+				// Each Fill method runs its own enumeration and closes it, so they do not depend on
+				// one another and can run in any order.
+				FillExportedTypes(asmImportIntf);
+				FillFiles(asmImportIntf);
+				FillImportedTypes(importIntf, asmImportIntf);
+				FillModules(importIntf);
+				FillResources(asmImportIntf);
+				FillUserString(importIntf);
+				FillPInvokes(importIntf);
+				FillReferences(asmImportIntf);
+			}
+			finally
+			{
+				// Each scope keeps the file mapped until it is released. Off Windows the scopes
+				// are the managed stand-in, which holds no file and is no COM object.
+				if (Marshal.IsComObject(unkMetaDataImport))
+				{
+					Marshal.ReleaseComObject(unkMetaDataImport);
+					Marshal.ReleaseComObject(unkMetaDataAssemblyImport);
+				}
+			}
 			asmImportIntf = null;
 			importIntf = null;
 			dispenser = null;
