@@ -89,7 +89,7 @@ namespace LISTSP {
     public static unsafe WtsEnumProcessesFastData TSEnumProcessesFast()
     {
       //Use termserv to enumerate processes
-      WTSEnumerateProcesses(( int )0, ( int )0, ( int )1, out var pMemory, out var pCount );
+      WTSEnumerateProcesses( 0, 0, 1, out var pMemory, out var pCount );
 
       //we need to know the size of each item in order to copyout the results
       //according to http://stackoverflow.com/questions/18092870/queryserviceconfig-size-fields
@@ -105,23 +105,17 @@ namespace LISTSP {
       var memory_alloc=WtsMemoryAlloc.FromPointer( pMemory );
 
       //get data at address
-      int* ltp = (int*)((IntPtr)memory_alloc.Memory).ToPointer();
+      int* processInfo = (int*)memory_alloc.Memory.ToPointer();
 
       //Loop the array
       for ( int i = 0; i < pCount; ++i )
       {
         //First = sessionId, Second = pID, Third=pName, Fourth=SID
-        var p = new
-        {
-          PID = ltp[i*Process_Info_Length +1],
-          SIDPtr = ltp[i*Process_Info_Length +3 ]
-        };
-
         // Record i spans ints i*4 to i*4+3. For i = 2, the PID is at index 9 and the SID pointer
         // at index 11.
-        pids[i]=p.PID;
+        pids[i]=processInfo[i*Process_Info_Length +1];
         //SID pointer, convert from int to PSID when called
-        sids[i]=p.SIDPtr;
+        sids[i]=processInfo[i*Process_Info_Length +3 ];
       }
 
       return new WtsEnumProcessesFastData{PIDs=pids, SIDs=sids, Memory=memory_alloc};
