@@ -277,27 +277,27 @@ namespace LISTSP
 				{
 					char[] methodNamestring = new char[1024];
 					uint methodChars;
-					uint cheesytoken, outflags2, outmethodid;
+					uint outSigBlobSize, outCodeRVA, outImplFlags;
 					IntPtr outpsigblob;
-					importIntf.GetMethodProps(rgMethodTokens[0], out outtoken, methodNamestring, 1024, out methodChars, out outflags, out outpsigblob, out cheesytoken, out outflags2, out outmethodid);
+					importIntf.GetMethodProps(rgMethodTokens[0], out outtoken, methodNamestring, 1024, out methodChars, out outflags, out outpsigblob, out outSigBlobSize, out outCodeRVA, out outImplFlags);
 					// 0x2000 is the method attribute flag that marks a platform invoke
 					// implementation. GetPinvokeMap is only called for methods that carry it.
 					if ((outflags & 0x2000) == 0x2000)
 					{
-						char[] dllNamestring = new char[1024];
-						uint dllChars, outEntryPointToken;
+						char[] importNamestring = new char[1024];
+						uint importChars, outImportDLLToken;
 						CorPinvokeMap pinvokemaps;
-						importIntf.GetPinvokeMap(rgMethodTokens[0], out pinvokemaps, dllNamestring, 1024, out dllChars, out outEntryPointToken);
+						importIntf.GetPinvokeMap(rgMethodTokens[0], out pinvokemaps, importNamestring, 1024, out importChars, out outImportDLLToken);
 						char[] importDLLName = new char[1024];
 						uint importDLLNameLen;
 						// The module reference token from GetPinvokeMap is resolved to the name of
 						// the native library.
-						importIntf.GetModuleRefProps(outEntryPointToken, importDLLName, 1024, out importDLLNameLen);
+						importIntf.GetModuleRefProps(outImportDLLToken, importDLLName, 1024, out importDLLNameLen);
 
 						// Each name length includes its null terminator, so every string is cut
 						// one character short of the reported length.
 						mPInvokes.Add(new PInvokeDescriptor(
-							new string(dllNamestring, 0, (int)(dllChars - 1)),
+							new string(importNamestring, 0, (int)(importChars - 1)),
 							new string(importDLLName, 0, (int)(importDLLNameLen - 1)),
 							new string(classNamestring, 0, (int)(chars - 1)),
 							new string(methodNamestring, 0, (int)(methodChars - 1)),
