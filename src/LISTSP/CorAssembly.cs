@@ -108,16 +108,16 @@ namespace LISTSP
 			asmImportIntf.EnumAssemblyRefs(ref hEnum, rAssemblyRefs, 1, out cReferences);
 			while (cReferences > 0)
 			{
-				char[] typeNamestring = new char[1024];
+				char[] referenceNamestring = new char[1024];
 				uint copiedChars;
 				IntPtr buf1 = IntPtr.Zero;
 				IntPtr buf2 = IntPtr.Zero;
-				uint hash = 0;
+				uint publicKeyOrTokenLength = 0;
+				uint hashValueLength = 0;
 				uint flags = 0;
-				uint reserved = 0;
 				ASSEMBLYMETADATA metaData = new ASSEMBLYMETADATA();
-				asmImportIntf.GetAssemblyRefProps(rAssemblyRefs[0], ref buf1, out hash, typeNamestring, 1024, out copiedChars, ref metaData, ref buf2, out flags, out reserved);
-				mAssemblyRefs.Add(new string(typeNamestring, 0, (int)(copiedChars - 1)));
+				asmImportIntf.GetAssemblyRefProps(rAssemblyRefs[0], ref buf1, out publicKeyOrTokenLength, referenceNamestring, 1024, out copiedChars, ref metaData, ref buf2, out hashValueLength, out flags);
+				mAssemblyRefs.Add(new string(referenceNamestring, 0, (int)(copiedChars - 1)));
 				asmImportIntf.EnumAssemblyRefs(ref hEnum, rAssemblyRefs, 1, out cReferences);
 			}
 			asmImportIntf.CloseEnum(hEnum);
@@ -143,11 +143,11 @@ namespace LISTSP
 				uint copiedName;
 				IntPtr buf1 = IntPtr.Zero;
 				IntPtr buf2 = IntPtr.Zero;
-				uint hash = 0;
+				uint publicKeyOrTokenLength = 0;
+				uint hashValueLength = 0;
 				uint flags = 0;
-				uint reserved = 0;
 				ASSEMBLYMETADATA metaData = new ASSEMBLYMETADATA();
-				asmImportIntf.GetAssemblyRefProps(outTokenResolutionScope, ref buf1, out hash, assemblyNameString, 1024, out copiedName, ref metaData, ref buf2, out flags, out reserved);
+				asmImportIntf.GetAssemblyRefProps(outTokenResolutionScope, ref buf1, out publicKeyOrTokenLength, assemblyNameString, 1024, out copiedName, ref metaData, ref buf2, out hashValueLength, out flags);
 				// A name length of zero means the scope was not an assembly reference, so the
 				// lookup is retried as a module reference. If that also returns zero, no name is
 				// used.
@@ -189,7 +189,7 @@ namespace LISTSP
 			{
 				char[] typeNamestring = new char[1024];
 				uint copiedChars, outFlags, outTokenTypeDef, outTokenImplementation;
-				asmImportIntf.GetExportedTypeProps(rExportedTypesTokens[0], typeNamestring, 1024, out copiedChars, out outFlags, out outTokenTypeDef, out outTokenImplementation);
+				asmImportIntf.GetExportedTypeProps(rExportedTypesTokens[0], typeNamestring, 1024, out copiedChars, out outTokenImplementation, out outTokenTypeDef, out outFlags);
 				mExportedTypes.Add(new string(typeNamestring, 0, (int)(copiedChars - 1)));
 				asmImportIntf.EnumExportedTypes(ref hEnum, rExportedTypesTokens, 1, out cTokenExportedTypes);
 			}
@@ -205,11 +205,11 @@ namespace LISTSP
 			asmImportIntf.EnumFiles(ref hEnum, rTokenFiles, 1, out cTokenFiles);
 			while (cTokenFiles > 0)
 			{
-				char[] typeNamestring = new char[1024];
+				char[] fileNamestring = new char[1024];
 				uint copiedChars, outFlags, outHashLen;
 				IntPtr outHashData;
-				asmImportIntf.GetFileProps(rTokenFiles[0], typeNamestring, 1024, out copiedChars, out outHashData, out outHashLen, out outFlags);
-				mFiles.Add(new string(typeNamestring, 0, (int)(copiedChars - 1)));
+				asmImportIntf.GetFileProps(rTokenFiles[0], fileNamestring, 1024, out copiedChars, out outHashData, out outHashLen, out outFlags);
+				mFiles.Add(new string(fileNamestring, 0, (int)(copiedChars - 1)));
 				asmImportIntf.EnumFiles(ref hEnum, rTokenFiles, 1, out cTokenFiles);
 			}
 			asmImportIntf.CloseEnum(hEnum);
@@ -223,10 +223,10 @@ namespace LISTSP
 			asmImportIntf.EnumManifestResources(ref hEnum, rgResourceToken, 1, out cTokenResources);
 			while (cTokenResources > 0)
 			{
-				char[] typeNamestring = new char[1024];
+				char[] resourceNamestring = new char[1024];
 				uint copiedChars, offset, outImplementation, outFlags;
-				asmImportIntf.GetManifestResourceProps(rgResourceToken [0], typeNamestring, 1024, out copiedChars, out offset, out outImplementation, out outFlags);
-				mResources.Add(new string(typeNamestring, 0, (int)(copiedChars - 1)));
+				asmImportIntf.GetManifestResourceProps(rgResourceToken [0], resourceNamestring, 1024, out copiedChars, out outImplementation, out offset, out outFlags);
+				mResources.Add(new string(resourceNamestring, 0, (int)(copiedChars - 1)));
 				asmImportIntf.EnumManifestResources(ref hEnum, rgResourceToken, 1, out cTokenResources);
 			}
 			asmImportIntf.CloseEnum(hEnum);
