@@ -41,11 +41,7 @@ namespace LISTSP
 		void OpenScope(string szScope, uint dwOpenFlags, ref Guid riid, out object ppIUnk);
 	}
 
-	public interface MetaDataDispenserEx : IMetadataDispenserEx
-	{
-	}
-
-	public class CorMetaDataDispenserExClass : MetaDataDispenserEx
+	public class CorMetaDataDispenserExClass : IMetadataDispenserEx
 	{
 		/// <summary>Hands back one object that is both import interfaces, whichever is asked for.</summary>
 		public void OpenScope(string szScope, uint dwOpenFlags, ref Guid riid, out object ppIUnk)

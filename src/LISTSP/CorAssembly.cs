@@ -11,7 +11,7 @@ namespace LISTSP
 	public class CorAssembly
 	{
 		private IMetadataDispenserEx dispenser
-			= (MetaDataDispenserEx)new CorMetaDataDispenserExClass();
+			= new CorMetaDataDispenserExClass();
 		private List<string> mModules = new List<string>();
 		public List<string> Modules { get { return mModules; } }
 		private List<string> mStrings = new List<string>();
